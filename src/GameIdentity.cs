@@ -15,7 +15,7 @@ internal static class GameIdentity {
   internal static string RegistryKey { get { return @"Software\" + Company + @"\" + Product; } }
 
   private static readonly Regex CompanyPattern = new Regex(
-    @"\AOVK[._]T[0-9]{3}\z",
+    @"\AJALDANO[._]T[0-9]{3}\z",
     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
   private static readonly Regex UnityCachePattern = new Regex(
     @"\A(JALDANO[._]T[0-9]{3})_Obvaren\z",

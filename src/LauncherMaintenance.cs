@@ -218,7 +218,7 @@ internal static class IdentityCleanup {
       }
     }
   }
-  private static void Item(CleanupReport report, string path, SafeDelete.Tally tally) {
+  internal static void Item(CleanupReport report, string path, SafeDelete.Tally tally) {
     try { if (report.Apply) report.Bytes += SafeDelete.Remove(path); else tally.Add(path); report.Removed.Add(path); }
     catch (Exception ex) { report.Errors.Add(path + ": " + ex.GetType().Name); }
   }

@@ -269,6 +269,18 @@ internal static class LanguagePack {
 	private static void DeleteQuiet(string path) { try { if (File.Exists(path)) File.Delete(path); } catch (Exception) {} }
 }
 
+internal sealed class LangResult {
+	internal bool Available, UseRussian;
+	internal string Reason, Argument;
+	internal List<LangFile> Files;
+	internal int Copied, Skipped;
+}
+
+internal sealed class LangFile {
+	internal string Name, Source, Sha256;
+	internal long Size;
+}
+
 internal sealed class OriginalInspect {
 	internal bool Ok;
 	internal bool Found;

@@ -816,3 +816,20 @@ internal static class PlayerHost
         return string.IsNullOrEmpty(code) ? "Игра завершена." : "Операция не завершена (" + code + ").";
     }
 }
+
+/// <summary>
+/// Outcome of one play run. CrashHandlers starts empty so a run that fails before placement
+/// still reports a list.
+/// </summary>
+internal sealed class PlayResult
+{
+    internal int ExitCode;
+    internal string Phase, Code, Message;
+    internal bool Fresh, FencePresent, NativePackaged;
+    internal string[] CrashHandlers = new string[0];
+}
+
+internal sealed class PruneResult
+{
+    internal int Kept, Removed;
+}

@@ -28,6 +28,15 @@ namespace Velrivia.PilotLauncher {
         public bool endpointIsolation, independentProfiles, durableRestart, privateDistribution, relocatable, dedicatedOwner;
         public string receiptSha256;
     }
+    /// <summary>
+    /// The base-only install record inside a signed manifest; BaseContract.Verify checks each field.
+    /// </summary>
+    public sealed class BaseInstallationProof {
+        public string format, platform, commonReleaseId, nativeVersion, nativeFormat, publisherKeySha256, sourceProgramEnvelopeSha256, inventorySha256;
+        public bool baseOnly, gameplayAllowed, contentRequired, factoryRequired;
+        public int fileCount;
+        public long totalBytes;
+    }
     public sealed class ReleaseFile { public string path, sha256; public long bytes; }
     public sealed class SignedEnvelope { public string payload, signature; }
     public sealed class CurrentRelease { public string releaseId, manifestSha256; public int releaseSequence; }
