@@ -52,7 +52,9 @@ internal static class ChannelUpdate
             catch (IOException) { if (String.IsNullOrEmpty(offer.MirrorAddress)) throw; LauncherHttp.Download(offer.MirrorAddress, null, part, offer.Bytes, "UPDATE_HTTP", null); }
             if (new FileInfo(part).Length != offer.Bytes || Policy.HashFile(part) != offer.Sha256) throw new IOException("UPDATE_HASH");
             string staging = LauncherDirs.Staging;
+            // A staging folder that could not be removed is never unpacked over.
             UpdateHygiene.RemoveStaging(staging);
+            if (Directory.Exists(staging)) throw new IOException("UPDATE_STAGING");
             ZipFile.ExtractToDirectory(part, staging);
             return staging;
         }
@@ -62,7 +64,7 @@ internal static class ChannelUpdate
     // Packages come over https, or from the accepted loopback origin itself.
     private static bool Allowed(string address)
     {
-        return address != null && (address.StartsWith("https://", StringComparison.Ordinal) || (LauncherEndpoints.Loopback && address.StartsWith(LauncherEndpoints.Origin + "/", StringComparison.Ordinal)));
+        return address != null && (address.StartsWith("https://", StringComparison.Ordinal) || (LauncherEndpoints.Loopback && address.StartsWith(Policy.Origin + "/", StringComparison.Ordinal)));
     }
 
     /// <summary>

@@ -136,7 +136,7 @@ internal static class DataRelease
         object releaseId, bytes, sha256;
         map.TryGetValue("releaseId", out releaseId); map.TryGetValue("bytes", out bytes); map.TryGetValue("sha256", out sha256);
         DataOffer offer = new DataOffer { ReleaseId = releaseId as string, Bytes = ContentRunner.Whole(bytes), Sha256 = sha256 as string };
-        if (!Policy.ReleasePattern.IsMatch(offer.ReleaseId ?? "") || !Policy.HashPattern.IsMatch(offer.Sha256 ?? "") || offer.Bytes < 0 || offer.Bytes > Policy.MaxFileBytes) throw new IOException("PLAYER_DATA_RELEASE");
+        if (!Policy.ReleasePattern.IsMatch(offer.ReleaseId ?? "") || !Policy.HashPattern.IsMatch(offer.Sha256 ?? "") || offer.Bytes < 0) throw new IOException("PLAYER_DATA_RELEASE");
         return offer;
     }
 
