@@ -35,9 +35,9 @@ internal static class Harness
         Data = Temp("data");
         Copy(Path.Combine(Repo, "stubs", "data"), Data);
         LauncherEndpoints.Load();
-        server = Process.Start(new ProcessStartInfo("node", "\"" + Path.Combine(Repo, "stubs", "server.js") + "\" \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        // The shell ends the server once this process's end of the pipe closes, however it ends.
+        server = Process.Start(new ProcessStartInfo("sh", "-c 'node \"$0\" \"$1\" & read line; kill $!' \"" + Path.Combine(Repo, "stubs", "server.js") + "\" \"" + Data + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
         server.StandardOutput.ReadLine();
-        AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch (Exception) { } };
     }
 
     internal static string Temp(string name)
