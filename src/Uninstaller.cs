@@ -68,7 +68,7 @@ internal static class Uninstaller
         lines.Add((report.Apply ? "Удалено: " : "Будет удалено: ") + report.Removed.Count.ToString(CultureInfo.CurrentCulture) + " (" + (report.Bytes / 1048576.0).ToString("0.0", CultureInfo.CurrentCulture) + " МБ).");
         if (report.RootRefusal != null) lines.Add("Папка " + report.Root + " оставлена: " + (report.RootRefusal == "UNINSTALL_ROOT_LINK" ? "это ссылка." : "в ней нет установки лаунчера."));
         if (report.CredentialsRemoved) lines.Add("Сохранённый вход удалён из Windows.");
-        if (report.Errors.Count > 0) lines.Add("Не удалось удалить (" + report.Errors.Count.ToString(CultureInfo.CurrentCulture) + "): " + String.Join("; ", report.Errors.GetRange(0, Math.Min(5, report.Errors.Count)).ToArray()));
+        if (report.Errors.Count > 0) lines.Add((report.Apply ? "Не удалось удалить (" : "Не удалось проверить (") + report.Errors.Count.ToString(CultureInfo.CurrentCulture) + "): " + String.Join("; ", report.Errors.GetRange(0, Math.Min(5, report.Errors.Count)).ToArray()));
         return String.Join("\n", lines.ToArray());
     }
 
