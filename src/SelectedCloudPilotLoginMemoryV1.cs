@@ -39,7 +39,7 @@ internal sealed class SelectedCloudPilotLoginMemoryV1
 /// </summary>
 internal sealed class SelectedCloudPilotWindowsCredentialBackendV1 : ISelectedCloudPilotCredentialBackendV1
 {
-    internal static string Target = "Velrivia:public-tester:v1";
+    internal static string Target;
     private const uint GenericType = 1, PersistLocalMachine = 2, NotFound = 1168;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
