@@ -35,7 +35,8 @@ internal static class Harness
         Data = Temp("data");
         Copy(Path.Combine(Repo, "stubs", "data"), Data);
         LauncherEndpoints.Load();
-        // The shell ends the server once this process's end of the pipe closes, however it ends.
+        // The shell ends the server once this process's end of the pipe closes, however it ends;
+        // the static field keeps that pipe open for the whole run.
         server = Process.Start(new ProcessStartInfo("sh", "-c 'node \"$0\" \"$1\" & read line; kill $!' \"" + Path.Combine(Repo, "stubs", "server.js") + "\" \"" + Data + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
         server.StandardOutput.ReadLine();
     }
