@@ -36,9 +36,10 @@ internal static class Harness
         Copy(Path.Combine(Repo, "stubs", "data"), Data);
         LauncherEndpoints.Load();
         // The shell ends the server once this process's end of the pipe closes, however it ends;
-        // the static field keeps that pipe open for the whole run.
-        server = Process.Start(new ProcessStartInfo("sh", "-c 'node \"$0\" \"$1\" & read line; kill $!' \"" + Path.Combine(Repo, "stubs", "server.js") + "\" \"" + Data + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-        server.StandardOutput.ReadLine();
+        // the static field keeps that pipe open for the whole run. The shell lets go of stdout, so
+        // a server that exits at once (port taken) ends the read below instead of hanging it.
+        server = Process.Start(new ProcessStartInfo("sh", "-c 'node \"$0\" \"$1\" & exec >&-; read line; kill $!' \"" + Path.Combine(Repo, "stubs", "server.js") + "\" \"" + Data + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+        if (server.StandardOutput.ReadLine() == null) throw new InvalidOperationException("The stand-in server did not start on 127.0.0.1:39511; stop the one already running there.");
     }
 
     internal static string Temp(string name)
