@@ -355,9 +355,10 @@ static class CodePlacement
             File.Copy(src, dst, true);
             FileVerify.AlignStamp(dst, src);
             // A length or hash mismatch throws CODE_HASH and stops the remaining entries. The
-            // copied file stays in place.
-            if (expected >= 0 && new FileInfo(dst).Length != expected) throw new IOException("CODE_HASH");
-            if (!string.Equals(Velrivia.PilotLauncher.Policy.HashFile(dst), hash, StringComparison.OrdinalIgnoreCase)) throw new IOException("CODE_HASH");
+            // copy is removed first: File.Copy keeps the source's date, so a copy left in place
+            // would pass the size-and-date shortcut unverified on the next run.
+            if ((expected >= 0 && new FileInfo(dst).Length != expected)
+                || !string.Equals(Velrivia.PilotLauncher.Policy.HashFile(dst), hash, StringComparison.OrdinalIgnoreCase)) { File.Delete(dst); throw new IOException("CODE_HASH"); }
         }
         string fence = Path.Combine(root, "Tools", "Windows062-full.dll");
         state.FencePresent = File.Exists(fence) && new FileInfo(fence).Length > 0;

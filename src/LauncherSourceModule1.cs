@@ -86,13 +86,16 @@ internal static class LanguagePack {
 		// Case-insensitive, because names differing only in case would target the same file on
 		// Windows.
 		HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-		List<LangFile> files = new List<LangFile>();
+		// The list is on the plan before any file is checked, so a pack refused for one file
+		// still keys the cache on that file and a repair of it is seen.
+		List<LangFile> files = new List<LangFile>(); plan.Files = files;
 		foreach (object item in Items(filesValue)) {
 			Dictionary<string, object> row = item as Dictionary<string, object>;
 			if (row == null) { plan.Reason = "files"; return; }
 			string name = Text(row, "name");
 			if (!Plain(name) || !seen.Add(name)) { plan.Reason = "name"; return; }
 			string source = Path.GetFullPath(Path.Combine(langRoot, name));
+			LangFile entry = new LangFile { Name = name, Source = source }; files.Add(entry);
 			// The trailing separator on boundary stops a sibling such as "lang\ru2" from passing
 			// the prefix test.
 			if (!source.StartsWith(boundary, StringComparison.OrdinalIgnoreCase) || !File.Exists(source)) { plan.Reason = "name"; return; }
@@ -102,7 +105,7 @@ internal static class LanguagePack {
 			if (size < 0 || fileInfo.Length != size) { plan.Reason = "size"; return; }
 			string hash = Text(row, "sha256"); if (hash != null) hash = hash.ToLowerInvariant();
 			if (hash == null || !Policy.HashPattern.IsMatch(hash)) { plan.Reason = "hash"; return; }
-			files.Add(new LangFile { Name = name, Source = source, Size = size, Sha256 = hash });
+			entry.Size = size; entry.Sha256 = hash;
 		}
 		if (StampMatches(json, info, files)) {
 			plan.Files = files;

@@ -203,34 +203,42 @@ internal static class PlayerHost
                 // AcceptTcpClient throw, which ends this thread through the outer catch.
                 using (var client = ipc.AcceptTcpClient())
                 {
-                    client.ReceiveTimeout = 5000;
-                    using (var reader = new StreamReader(client.GetStream(), DeliveryContract.Utf8))
-                    using (var writer = new StreamWriter(client.GetStream(), DeliveryContract.Utf8) { AutoFlush = true, NewLine = "\n" })
+                    // A silent, dropped or malformed client ends only its own session; the
+                    // listener keeps serving the next one.
+                    try
                     {
-                        bool helloed = false;
-                        string line;
-                        while ((line = ReadIpcLine(reader)) != null)
+                        client.ReceiveTimeout = 5000;
+                        using (var reader = new StreamReader(client.GetStream(), DeliveryContract.Utf8))
+                        using (var writer = new StreamWriter(client.GetStream(), DeliveryContract.Utf8) { AutoFlush = true, NewLine = "\n" })
                         {
-                            var msg = Parse(line);
-                            var type = Text(msg, "type");
-                            if (!helloed)
+                            bool helloed = false;
+                            string line;
+                            while ((line = ReadIpcLine(reader)) != null)
                             {
-                                // The first line must be a hello carrying the per-run token, or
-                                // the connection is dropped unanswered.
-                                if (type != "hello" || Text(msg, "token") != token) break;
-                                helloed = true;
-                                // The 5-second receive limit only applies before the handshake.
-                                // After it, reads wait indefinitely.
-                                client.ReceiveTimeout = 0;
-                                writer.WriteLine("{\"type\":\"hello-ack\",\"sessionId\":\"\",\"clientId\":\"\",\"userId\":\"\"}");
-                            }
-                            else if (type == "update-requested")
-                            {
-                                // Every update request is declined, whatever else the message
-                                // holds.
-                                writer.WriteLine("{\"type\":\"update-ack\",\"action\":\"unavailable\",\"reason\":\"own-launcher-updates\"}");
+                                var msg = Parse(line);
+                                var type = Text(msg, "type");
+                                if (!helloed)
+                                {
+                                    // The first line must be a hello carrying the per-run token, or
+                                    // the connection is dropped unanswered.
+                                    if (type != "hello" || Text(msg, "token") != token) break;
+                                    helloed = true;
+                                    // The 5-second receive limit only applies before the handshake.
+                                    // After it, reads wait indefinitely.
+                                    client.ReceiveTimeout = 0;
+                                    writer.WriteLine("{\"type\":\"hello-ack\",\"sessionId\":\"\",\"clientId\":\"\",\"userId\":\"\"}");
+                                }
+                                else if (type == "update-requested")
+                                {
+                                    // Every update request is declined, whatever else the message
+                                    // holds.
+                                    writer.WriteLine("{\"type\":\"update-ack\",\"action\":\"unavailable\",\"reason\":\"own-launcher-updates\"}");
+                                }
                             }
                         }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }

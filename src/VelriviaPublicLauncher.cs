@@ -147,8 +147,9 @@ internal sealed class VelriviaPublicLauncher : Form
             try
             {
                 // The remembered sign-in runs before waiting on the update and language tasks,
-                // which keep running meanwhile.
-                await Remembered();
+                // which keep running meanwhile. Action shows its failure in the status line, so a
+                // refused or unreachable sign-in still leaves offers and language to be applied.
+                await Action(Remembered);
                 try{offer=await startup;}catch(Exception){offer=null;}
                 try
                 {
@@ -170,13 +171,14 @@ internal sealed class VelriviaPublicLauncher : Form
         // Closing is refused while an action runs, so background work never outlives the form
         // mid-operation.
         FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){e.Cancel=true;status.Text="Дождитесь завершения текущей операции.";}};
-        FormClosed+=async delegate
+        FormClosed+=delegate
         {
-            // identity is cleared before the await, so nothing else can use the token that is
-            // being logged out.
+            // identity is cleared before the logout, so nothing else can use the token that is
+            // being logged out. The logout runs before the handler returns: once the message loop
+            // ends, Main returns and the process would not wait for a background one.
             LauncherIdentityV1 old=identity;identity=null;
             if(old==null)return;
-            await Task.Run(delegate{LauncherIdentityClientV1.Logout(old.Token,true);});
+            try{LauncherIdentityClientV1.Logout(old.Token,true);}catch(Exception){}
         };
         ControlsState();
     }

@@ -60,6 +60,26 @@ public class PlayTests
     }
 
     [Fact]
+    public void ACodeFileThatDiffersFromTheManifestIsRefusedOnEveryRun()
+    {
+        string root = Harness.Temp("codehash"), manifest = Native();
+        string file = Path.Combine(Path.GetDirectoryName(manifest), "Client", "GameAssembly.dll");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        // Same size as the listed content, other bytes.
+        File.WriteAllText(file, "tampered");
+        // A whole-second write time, as files unpacked from an archive have, survives Mono's copy exactly.
+        File.SetLastWriteTimeUtc(file, new DateTime(2026, 11, 5, 12, 0, 0, DateTimeKind.Utc));
+        File.WriteAllText(manifest, "{\"native\":true,\"files\":[{\"path\":\"Client/GameAssembly.dll\",\"bytes\":8,\"sha256\":\"" + Velrivia.PilotLauncher.Policy.Hash(System.Text.Encoding.UTF8.GetBytes("original")) + "\"}]}");
+        try
+        {
+            Dictionary<string, string> env = Harness.Login(Harness.Account());
+            Assert.Equal("CODE_HASH", Harness.Cli(null, env, "--cli", "play", root)["code"]);
+            Assert.Equal("CODE_HASH", Harness.Cli(null, env, "--cli", "play", root)["code"]);
+        }
+        finally { Directory.Delete(Path.GetDirectoryName(manifest), true); }
+    }
+
+    [Fact]
     public void PlayerHostDrivesTheStandInWorkerAsFarAsThisMachineAllows()
     {
         string root = Harness.Temp("host");

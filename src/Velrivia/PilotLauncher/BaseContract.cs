@@ -91,7 +91,7 @@ namespace Velrivia.PilotLauncher
         /// boundedRange has three states: 0 means not probed yet, 1 means sliced ranges work, and
         /// -1 means use one plain stream. TspuSlice is 12288 bytes.
         /// </summary>
-        public const int TspuSlice = 12288; const int SliceWorkers = 16, SliceRetries = 3; readonly string origin, token; readonly bool localStage; int boundedRange;
+        public const int TspuSlice = 12288; const int SliceWorkers = 16, SliceRetries = 3, SliceWindow = 1024; readonly string origin, token; readonly bool localStage; int boundedRange;
         public HttpsBaseFiles(string bearer) : this(Policy.Origin, bearer, false) { }
         public HttpsBaseFiles(string stageOrigin, string bearer, bool stage)
         {
@@ -166,7 +166,7 @@ namespace Velrivia.PilotLauncher
             // count rounds up. For example, total 30000 and offset 0 give 3 slices: 0-12287,
             // 12288-24575 and 24576-29999. There are never more workers than slices.
             long needed = total - offset; int count = (int)((needed + TspuSlice - 1) / TspuSlice), workers = Math.Min(SliceWorkers, count);
-            byte[][] parts = new byte[count][]; Exception error = null; int next = 0; Thread[] threads = new Thread[workers];
+            byte[][] parts = new byte[count][]; Exception error = null; int next = 0, limit = 0; Thread[] threads = new Thread[workers];
             ThreadStart run = () =>
             {
                 for (;;)
@@ -174,18 +174,23 @@ namespace Velrivia.PilotLauncher
                     // Interlocked hands each index to exactly one worker. After any failure,
                     // workers stop taking new slices, and CompareExchange keeps only the first
                     // error.
-                    int index = Interlocked.Increment(ref next) - 1; if (index >= count || error != null) return;
+                    int index = Interlocked.Increment(ref next) - 1; if (index >= limit || error != null) return;
                     long start = offset + (long)index * TspuSlice, end = Math.Min(start + TspuSlice - 1, total - 1);
                     try { parts[index] = FetchSlice(route, start, end, total); }
                     catch (Exception e) { Interlocked.CompareExchange(ref error, e, null); break; }
                 }
             };
-            for (int worker = 0; worker < workers; worker++) { threads[worker] = new Thread(run); threads[worker].IsBackground = true; threads[worker].Start(); }
-            for (int worker = 0; worker < workers; worker++) threads[worker].Join(); if (error != null) throw error;
-            // Parts are written in index order, so the output is sequential whatever order the
-            // slices finished in. The whole remainder stays in memory until every worker has
-            // joined.
-            for (int index = 0; index < count; index++) { BaseContract.Need(parts[index] != null, "BASE_DOWNLOAD_INTERRUPTED"); output.Write(parts[index], 0, parts[index].Length); }
+            // Slices are fetched a window at a time, and each window is written and released
+            // before the next starts, so at most SliceWindow slices (12 MiB) are held in memory.
+            for (int first = 0; first < count; first = limit)
+            {
+                next = first; limit = Math.Min(count, first + SliceWindow);
+                for (int worker = 0; worker < workers; worker++) { threads[worker] = new Thread(run); threads[worker].IsBackground = true; threads[worker].Start(); }
+                for (int worker = 0; worker < workers; worker++) threads[worker].Join(); if (error != null) throw error;
+                // Parts are written in index order, so the output is sequential whatever order the
+                // slices finished in.
+                for (int index = first; index < limit; index++) { BaseContract.Need(parts[index] != null, "BASE_DOWNLOAD_INTERRUPTED"); output.Write(parts[index], 0, parts[index].Length); parts[index] = null; }
+            }
         }
         public byte[] Manifest()
         {
