@@ -353,12 +353,12 @@ static class CodePlacement
             // shortcut.
             if (File.Exists(dst) && FileVerify.HashIs(dst, hash)) { FileVerify.AlignStamp(dst, src); continue; }
             File.Copy(src, dst, true);
-            FileVerify.AlignStamp(dst, src);
             // A length or hash mismatch throws CODE_HASH and stops the remaining entries. The
             // copy is removed first: File.Copy keeps the source's date, so a copy left in place
             // would pass the size-and-date shortcut unverified on the next run.
             if ((expected >= 0 && new FileInfo(dst).Length != expected)
                 || !string.Equals(Velrivia.PilotLauncher.Policy.HashFile(dst), hash, StringComparison.OrdinalIgnoreCase)) { File.Delete(dst); throw new IOException("CODE_HASH"); }
+            FileVerify.AlignStamp(dst, src);
         }
         string fence = Path.Combine(root, "Tools", "Windows062-full.dll");
         state.FencePresent = File.Exists(fence) && new FileInfo(fence).Length > 0;

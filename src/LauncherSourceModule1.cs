@@ -108,7 +108,6 @@ internal static class LanguagePack {
 			entry.Size = size; entry.Sha256 = hash;
 		}
 		if (StampMatches(json, info, files)) {
-			plan.Files = files;
 			plan.Available = true;
 			plan.Reason = null;
 			return;
@@ -116,7 +115,6 @@ internal static class LanguagePack {
 		// снимок целостности файлов: повторные входы в игру не хэшируют каждый байт
 		foreach (LangFile file in files) if (!String.Equals(Policy.HashFile(file.Source), file.Sha256, StringComparison.OrdinalIgnoreCase)) { plan.Reason = "hash"; return; }
 		WriteStamp(json, info, files);
-		plan.Files = files;
 		plan.Available = true;
 		plan.Reason = null;
 	}
